@@ -66,10 +66,10 @@ namespace Peaksimple
         {
             // Requests go out on one pipe and replies come back on a separate pipe opened for
             // asynchronous reads.
-            Pipe = new NamedPipeClientStream(serverAddress, "PeaksimplePipe", PipeDirection.Out);
-            PipeRespond = new NamedPipeClientStream(serverAddress, "PeaksimplePipeRespond", PipeDirection.In, PipeOptions.Asynchronous);
             try
             {
+                Pipe = new NamedPipeClientStream(serverAddress, "PeaksimplePipe", PipeDirection.Out);
+                PipeRespond = new NamedPipeClientStream(serverAddress, "PeaksimplePipeRespond", PipeDirection.In, PipeOptions.Asynchronous);
                 // The timeout is given to the pipe in milliseconds, e.g. 10 seconds gives 10000.
                 Pipe.Connect((int)(TimeOut * 1000.0));
                 PipeRespond.Connect((int)(TimeOut * 1000.0));
@@ -83,15 +83,19 @@ namespace Peaksimple
             }
             catch (System.Exception)
             {
-                // Any failure while opening either pipe or sending the greeting is reported as
-                // this one type.
+                // Any failure while creating or opening either pipe or sending the greeting is
+                // reported as this one type.
                 throw new ConnectionFailedException();
             }
         }
 
         private void AsyncReceive(IAsyncResult iar) 
         {
-            int responseLength = PipeRespond.EndRead(iar);
+            int responseLength;
+            // A read still pending when Disconnect closes its pipe ends here with an exception,
+            // which must not escape this pool thread.
+            try { responseLength = ((NamedPipeClientStream)iar.AsyncState).EndRead(iar); }
+            catch (System.Exception) { return; }
             System.Diagnostics.Debug.WriteLine("Bytes read = " + responseLength.ToString());
             // The first two reply bytes hold its total length, low byte first. A reply whose
             // declared length differs from the bytes actually read leaves ResponseMessageID at
@@ -156,7 +160,8 @@ namespace Peaksimple
                 System.Diagnostics.Debug.WriteLine("Message received");
 
             }
-            catch (System.Exception ex)
+            // A timeout thrown above reaches the caller as it is.
+            catch (System.Exception ex) when (!(ex is ConnectionTimeOutException))
             {
                 System.Diagnostics.Debug.WriteLine("Could not send: " + ex.ToString());
                 WaitingForResponse = false;
@@ -168,7 +173,12 @@ namespace Peaksimple
 
         public void Disconnect()
         {
-
+            // Closing both pipes lets the server see the client go; later calls find no
+            // connection, as before Connect.
+            if (Pipe != null) Pipe.Close();
+            if (PipeRespond != null) PipeRespond.Close();
+            Pipe = null;
+            PipeRespond = null;
         }
 
         public bool TestCall()

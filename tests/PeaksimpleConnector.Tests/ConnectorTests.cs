@@ -1,0 +1,134 @@
+using System;
+using System.IO;
+using System.IO.Pipes;
+using System.Linq;
+using System.Threading;
+using Peaksimple;
+using PipeServer;
+using Xunit;
+
+// All tests share the fixed pipe names, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public class ConnectorTests
+{
+    // Serves one client with the stand-in on a thread, runs the job through a connected connector,
+    // and checks that the stand-in sees the client go after Disconnect.
+    private static void WithStandIn(Action<PeaksimpleConnector> job)
+    {
+        Thread server = new Thread(new DataSystem().ServeClient) { IsBackground = true };
+        server.Start();
+        PeaksimpleConnector connector = new PeaksimpleConnector();
+        connector.Connect();
+        job(connector);
+        connector.Disconnect();
+        Assert.True(server.Join(5000));
+    }
+
+    // A raw peer on the pipes: takes the greeting and one TestCall request, answers with the given
+    // bytes (none when null), then waits for the client to close.
+    private static Thread Peer(byte[] reply)
+    {
+        Thread peer = new Thread(() =>
+        {
+            using (NamedPipeServerStream requests = new NamedPipeServerStream("PeaksimplePipe", PipeDirection.In))
+            using (NamedPipeServerStream replies = new NamedPipeServerStream("PeaksimplePipeRespond", PipeDirection.Out))
+            {
+                requests.WaitForConnection();
+                replies.WaitForConnection();
+                byte[] buffer = new byte[5];
+                int got = 0, read;
+                while (got < 5 && (read = requests.Read(buffer, got, 5 - got)) > 0) got += read;
+                if (reply != null) replies.Write(reply, 0, reply.Length);
+                while (requests.Read(buffer, 0, 1) > 0) { }
+            }
+        }) { IsBackground = true };
+        peer.Start();
+        return peer;
+    }
+
+    [Fact]
+    public void ConnectAndTestCall()
+    {
+        WithStandIn(connector => Assert.True(connector.TestCall()));
+    }
+
+    [Fact]
+    public void LoadControlFileTellsWhetherTheFileExists()
+    {
+        File.WriteAllText("control.con", "");
+        WithStandIn(connector =>
+        {
+            Assert.Equal(1, connector.LoadControlFile("control.con"));
+            Assert.Equal(0, connector.LoadControlFile("missing.con"));
+        });
+    }
+
+    [Fact]
+    public void SetRunningStartsAndStopsEachChannel()
+    {
+        WithStandIn(connector =>
+        {
+            connector.SetRunning(1, true);
+            connector.SetRunning(2, true);
+            connector.SetRunning(2, false);
+            Assert.True(connector.IsRunning(1));
+            Assert.False(connector.IsRunning(2));
+        });
+    }
+
+    [Fact]
+    public void ReadDataHandsOutTheWaitingSamples()
+    {
+        WithStandIn(connector =>
+        {
+            connector.SetRunning(3, true);
+            Thread.Sleep(500);
+            connector.SetRunning(3, false);
+            short waiting = connector.IsDataAvailable(3);
+            Assert.True(waiting > 0);
+            int[] values;
+            Assert.Equal(waiting, connector.ReadData(3, out values));
+            Assert.Equal(Enumerable.Range(3000, waiting), values);
+            Assert.Equal(0, connector.IsDataAvailable(3));
+        });
+    }
+
+    [Fact]
+    public void WithoutServerCallsAndConnectFail()
+    {
+        PeaksimpleConnector connector = new PeaksimpleConnector { TimeOut = 0.2 };
+        Assert.Throws<NoConnectionException>(() => connector.TestCall());
+        Assert.Throws<ConnectionFailedException>(() => connector.Connect());
+        Assert.Throws<ConnectionFailedException>(() => connector.Connect("otherhost"));
+    }
+
+    [Theory]
+    [InlineData(null, typeof(ConnectionTimeOutException))]
+    [InlineData(new byte[] { 6, 0, 28, 8, 0, 0 }, typeof(ConnectionResponseLengthException))]
+    [InlineData(new byte[] { 5, 0, 27, 8, 0 }, typeof(ConnectionResponseMessageException))]
+    [InlineData(new byte[] { 5, 0, 28, 0, 0 }, typeof(ConnectionTestCallException))]
+    public void BadReplyThrowsItsOwnType(byte[] reply, Type expected)
+    {
+        Thread peer = Peer(reply);
+        PeaksimpleConnector connector = new PeaksimpleConnector { TimeOut = 0.5 };
+        connector.Connect();
+        Assert.Throws(expected, () => connector.TestCall());
+        connector.Disconnect();
+        Assert.True(peer.Join(5000));
+    }
+
+    [Fact]
+    public void SilentTestCallWithoutReplyAndDisconnectAfterIt()
+    {
+        Thread peer = Peer(null);
+        PeaksimpleConnector connector = new PeaksimpleConnector { TimeOut = 0.5 };
+        connector.Connect();
+        Assert.True(connector.DoTestCall(true));
+        // The read still pending ends when Disconnect closes the pipe; the process must live on.
+        connector.Disconnect();
+        Assert.True(peer.Join(5000));
+        Thread.Sleep(200);
+        Assert.Throws<NoConnectionException>(() => connector.TestCall());
+    }
+}
