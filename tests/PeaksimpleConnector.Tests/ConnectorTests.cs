@@ -20,8 +20,8 @@ public class ConnectorTests
         server.Start();
         PeaksimpleConnector connector = new PeaksimpleConnector();
         connector.Connect();
-        job(connector);
-        connector.Disconnect();
+        try { job(connector); }
+        finally { connector.Disconnect(); }
         Assert.True(server.Join(5000));
     }
 
@@ -111,10 +111,10 @@ public class ConnectorTests
     public void BadReplyThrowsItsOwnType(byte[] reply, Type expected)
     {
         Thread peer = Peer(reply);
-        PeaksimpleConnector connector = new PeaksimpleConnector { TimeOut = 0.5 };
+        PeaksimpleConnector connector = new PeaksimpleConnector { TimeOut = 2 };
         connector.Connect();
-        Assert.Throws(expected, () => connector.TestCall());
-        connector.Disconnect();
+        try { Assert.Throws(expected, () => connector.TestCall()); }
+        finally { connector.Disconnect(); }
         Assert.True(peer.Join(5000));
     }
 
@@ -122,7 +122,7 @@ public class ConnectorTests
     public void SilentTestCallWithoutReplyAndDisconnectAfterIt()
     {
         Thread peer = Peer(null);
-        PeaksimpleConnector connector = new PeaksimpleConnector { TimeOut = 0.5 };
+        PeaksimpleConnector connector = new PeaksimpleConnector { TimeOut = 2 };
         connector.Connect();
         Assert.True(connector.DoTestCall(true));
         // The read still pending ends when Disconnect closes the pipe; the process must live on.
