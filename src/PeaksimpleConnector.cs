@@ -21,12 +21,14 @@ namespace Peaksimple
         private byte[] SendBuffer = new byte[1024 + 26];
 
         //Receive buffer
-        private int ResponseMessageID = (int)Message.None;
+        private volatile int ResponseMessageID = (int)Message.None;
         private int ResponseLength = 0;
         private byte[] ResponseBuffer = new byte[1024+26];
 
         // Thread synschronisation
         private volatile bool WaitingForResponse = false;
+        // Set while a read is started on PipeRespond and AsyncReceive has not yet ended it.
+        private volatile bool ReadPending = false;
 
         /// <summary>
         /// The id byte carried at position 2 of every request and reply.
@@ -68,6 +70,7 @@ namespace Peaksimple
             // asynchronous reads.
             try
             {
+                Disconnect();
                 Pipe = new NamedPipeClientStream(serverAddress, "PeaksimplePipe", PipeDirection.Out);
                 PipeRespond = new NamedPipeClientStream(serverAddress, "PeaksimplePipeRespond", PipeDirection.In, PipeOptions.Asynchronous);
                 // The timeout is given to the pipe in milliseconds, e.g. 10 seconds gives 10000.
@@ -84,7 +87,8 @@ namespace Peaksimple
             catch (System.Exception)
             {
                 // Any failure while creating or opening either pipe or sending the greeting is
-                // reported as this one type.
+                // reported as this one type; what was opened is closed.
+                Disconnect();
                 throw new ConnectionFailedException();
             }
         }
@@ -105,6 +109,7 @@ namespace Peaksimple
             {
                 ResponseMessageID = ResponseBuffer[2];
             }
+            ReadPending = false;
         }
 
         private void SendMessageAndWaitForReply()
@@ -118,8 +123,9 @@ namespace Peaksimple
             if (Pipe == null || PipeRespond == null) throw new NoConnectionException();
             if (!Pipe.IsConnected) throw new NoConnectionException();
             // Only one request may be outstanding, since all calls share SendBuffer,
-            // ResponseBuffer and ResponseMessageID.
-            if (WaitingForResponse) throw new ConnectionBusyException();
+            // ResponseBuffer and ResponseMessageID. A request that timed out stays outstanding
+            // until its late reply is read.
+            if (WaitingForResponse || ReadPending) throw new ConnectionBusyException();
             try
             {
                 // Must be reset before sending, because the wait loop ends on any nonzero id and
@@ -127,11 +133,15 @@ namespace Peaksimple
                 ResponseMessageID = (int)Message.None;
                 WaitingForResponse = true;
                 System.Diagnostics.Debug.WriteLine("Sending!");
+                // The length takes two bytes, low byte first, as in the replies; only a long
+                // control file name needs the high byte.
+                SendBuffer[1] = (byte)(SendLength / 256);
                 Pipe.Write(SendBuffer, 0, SendLength);
                 Pipe.Flush();
                 
                 // The reply arrives on the second pipe and AsyncReceive runs on another thread;
                 // the loop below polls the id it sets.
+                ReadPending = true;
                 PipeRespond.BeginRead(ResponseBuffer, 0, 1024, AsyncReceive, PipeRespond);
 
                 //Try wait for a certain amount of time
@@ -139,8 +149,8 @@ namespace Peaksimple
                 while (true)
                 {
                     // Message ids start at 1, so any value above None means a complete reply was
-                    // stored.
-                    if (ResponseMessageID > 0)
+                    // stored; the read has ended once ReadPending is cleared.
+                    if (ResponseMessageID > 0 && !ReadPending)
                     {
                         // Message Handled
                         break;
@@ -165,6 +175,7 @@ namespace Peaksimple
             {
                 System.Diagnostics.Debug.WriteLine("Could not send: " + ex.ToString());
                 WaitingForResponse = false;
+                ReadPending = false;
                 if (!isSilent) throw (new ConnectionWriteFailedException());
             }
 
@@ -179,6 +190,7 @@ namespace Peaksimple
             if (PipeRespond != null) PipeRespond.Close();
             Pipe = null;
             PipeRespond = null;
+            ReadPending = false;
         }
 
         public bool TestCall()
@@ -203,7 +215,7 @@ namespace Peaksimple
             // Send message and wait for response
             DoSendMessageAndWaitForReply(isSilent);
 
-            // Silent mode skips all reply checks and always reports success.
+            // Silent mode throws for none of the reply checks, and reports whether all passed.
             if (!isSilent)
             {
                 if (ResponseLength != 5) throw (new ConnectionResponseLengthException());
@@ -215,7 +227,7 @@ namespace Peaksimple
                 if (ResponseBuffer[3] != 0x08) throw (new ConnectionTestCallException());
             }
 
-            return true;
+            return ResponseLength == 5 && ResponseMessageID == SendMessageID && ResponseBuffer[3] == 0x08;
         }
 
         public short IsDataAvailable(int channel)
@@ -329,8 +341,7 @@ namespace Peaksimple
             // terminator byte, e.g. "ab" gives 2 * 2 + 3 + 1 = 8.
             SendLength = controlFileName.Length * 2 + 3 + 1;       // 3 for the header, 1 for the null byte
             SendBuffer[controlFileName.Length * 2 + 3] = 0;           // Null terminator
-            // Only one length byte is written here, so SendLength must stay below 256;
-            // SendBuffer[1] is never set after construction and stays 0.
+            // The low length byte; the high one is set when the message is sent.
             SendBuffer[0] = (byte)SendLength;
             SendBuffer[1 + 1] = (byte)SendMessageID;
 

@@ -26,22 +26,30 @@ public class ConnectorTests
     }
 
     // A raw peer on the pipes: takes the greeting and one TestCall request, answers with the given
-    // bytes (none when null), then waits for the client to close.
-    private static Thread Peer(byte[] reply)
+    // bytes (none when null) after the delay, answers a second request with the second bytes when
+    // given, then waits for the client to close.
+    private static Thread Peer(byte[] reply, int delay = 0, byte[] second = null)
     {
         Thread peer = new Thread(() =>
         {
-            using (NamedPipeServerStream requests = new NamedPipeServerStream("PeaksimplePipe", PipeDirection.In))
-            using (NamedPipeServerStream replies = new NamedPipeServerStream("PeaksimplePipeRespond", PipeDirection.Out))
+            // A client that left early ends the peer; the test's asserts report why.
+            try
             {
-                requests.WaitForConnection();
-                replies.WaitForConnection();
-                byte[] buffer = new byte[5];
-                int got = 0, read;
-                while (got < 5 && (read = requests.Read(buffer, got, 5 - got)) > 0) got += read;
-                if (reply != null) replies.Write(reply, 0, reply.Length);
-                while (requests.Read(buffer, 0, 1) > 0) { }
+                using (NamedPipeServerStream requests = new NamedPipeServerStream("PeaksimplePipe", PipeDirection.In))
+                using (NamedPipeServerStream replies = new NamedPipeServerStream("PeaksimplePipeRespond", PipeDirection.Out))
+                {
+                    requests.WaitForConnection();
+                    replies.WaitForConnection();
+                    byte[] buffer = new byte[5];
+                    int got = 0, read;
+                    while (got < 5 && (read = requests.Read(buffer, got, 5 - got)) > 0) got += read;
+                    Thread.Sleep(delay);
+                    if (reply != null) replies.Write(reply, 0, reply.Length);
+                    if (second != null && requests.Read(buffer, 0, 4) > 0) replies.Write(second, 0, second.Length);
+                    while (requests.Read(buffer, 0, 1) > 0) { }
+                }
             }
+            catch (IOException) { }
         }) { IsBackground = true };
         peer.Start();
         return peer;
@@ -57,8 +65,12 @@ public class ConnectorTests
     public void LoadControlFileTellsWhetherTheFileExists()
     {
         File.WriteAllText("control.con", "");
+        // A name over 126 chars needs the high length byte.
+        string longName = new string('c', 130) + ".con";
+        File.WriteAllText(longName, "");
         WithStandIn(connector =>
         {
+            Assert.Equal(1, connector.LoadControlFile(longName));
             Assert.Equal(1, connector.LoadControlFile("control.con"));
             Assert.Equal(0, connector.LoadControlFile("missing.con"));
         });
@@ -124,11 +136,29 @@ public class ConnectorTests
         Thread peer = Peer(null);
         PeaksimpleConnector connector = new PeaksimpleConnector { TimeOut = 2 };
         connector.Connect();
-        Assert.True(connector.DoTestCall(true));
+        Assert.False(connector.DoTestCall(true));
         // The read still pending ends when Disconnect closes the pipe; the process must live on.
         connector.Disconnect();
         Assert.True(peer.Join(5000));
         Thread.Sleep(200);
         Assert.Throws<NoConnectionException>(() => connector.TestCall());
+    }
+
+    [Fact]
+    public void LateReplyAnswersNoLaterCall()
+    {
+        Thread peer = Peer(new byte[] { 5, 0, 28, 0, 0 }, 1500, new byte[] { 5, 0, 28, 8, 0 });
+        PeaksimpleConnector connector = new PeaksimpleConnector { TimeOut = 0.5 };
+        connector.Connect();
+        try
+        {
+            Assert.Throws<ConnectionTimeOutException>(() => connector.TestCall());
+            Assert.Throws<ConnectionBusyException>(() => connector.TestCall());
+            Thread.Sleep(2000);
+            connector.TimeOut = 2;
+            Assert.True(connector.TestCall());
+        }
+        // The peer may still be asleep when an assert fails, so it is waited for here.
+        finally { connector.Disconnect(); Assert.True(peer.Join(5000)); }
     }
 }
