@@ -207,7 +207,7 @@ namespace Peaksimple
             SendBuffer[0] = (byte)SendLength;
             // Requests use byte 0 for the length and byte 2 for the message id; payload starts at
             // byte 3.
-            SendBuffer[1 + 1] = (byte)SendMessageID;
+            SendBuffer[2] = (byte)SendMessageID;
 
             // Fill send buffer with message-specific data
             SendBuffer[3] = 0x11;                // The Controller should return 0x08 if the DLL could open all the dependencies
@@ -238,7 +238,7 @@ namespace Peaksimple
             SendLength = 4;
             SendMessageID = (int)Message.IsDataAvailable;
             SendBuffer[0] = (byte)SendLength;
-            SendBuffer[1 + 1] = (byte)SendMessageID;
+            SendBuffer[2] = (byte)SendMessageID;
 
             // Fill send buffer with message-specific data
             SendBuffer[3] = (byte)channel;                // This is the channel the user wants us to tell if it has any data available
@@ -263,7 +263,7 @@ namespace Peaksimple
             SendLength=4;
             SendMessageID = (int)Message.ReadData;
             SendBuffer[0] = (byte)SendLength;
-            SendBuffer[1 + 1] = (byte)SendMessageID;
+            SendBuffer[2] = (byte)SendMessageID;
 
             // Fill send buffer with message-specific data
             SendBuffer[3] = (byte)channel;                // This is the channel the user wants us to read
@@ -293,7 +293,7 @@ namespace Peaksimple
             SendLength=4;
             SendMessageID = (int)Message.GetRunning;
             SendBuffer[0] = (byte)SendLength;
-            SendBuffer[1 + 1] = (byte)SendMessageID;
+            SendBuffer[2] = (byte)SendMessageID;
 
             // Fill send buffer with message-specific data
             SendBuffer[3] = (byte)channel;                // This is the channel the user wants us to query
@@ -314,7 +314,7 @@ namespace Peaksimple
             SendLength = 5;
             SendMessageID = (int)Message.SetRunning;
             SendBuffer[0] = (byte)SendLength;
-            SendBuffer[1 + 1] = (byte)SendMessageID;
+            SendBuffer[2] = (byte)SendMessageID;
 
             // Fill send buffer with message-specific data
             SendBuffer[3] = (byte)channel;                // This is the channel the user wants us to start or stop
@@ -343,7 +343,7 @@ namespace Peaksimple
             SendBuffer[controlFileName.Length * 2 + 3] = 0;           // Null terminator
             // The low length byte; the high one is set when the message is sent.
             SendBuffer[0] = (byte)SendLength;
-            SendBuffer[1 + 1] = (byte)SendMessageID;
+            SendBuffer[2] = (byte)SendMessageID;
 
             // Send message and wait for response
             SendMessageAndWaitForReply();
