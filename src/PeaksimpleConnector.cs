@@ -150,7 +150,7 @@ namespace Peaksimple
                 {
                     // Message ids start at 1, so any value above None means a complete reply was
                     // stored; the read has ended once ReadPending is cleared.
-                    if (ResponseMessageID > 0 && !ReadPending)
+                    if (ResponseMessageID > (int)Message.None && !ReadPending)
                     {
                         // Message Handled
                         break;
